@@ -308,9 +308,9 @@ namespace HPA8000B_Update
         }
 
         /// <summary>
-        /// Returns 1 for the expected token, 3 for ERROR, 0 otherwise. This overload does not read
-        /// an error code, so 500 + errorcode uses whatever errorcode last held. Unmatched text is
-        /// consumed and dropped.
+        /// Returns 1 for the expected token, 3 for ERROR, 0 otherwise. On ERROR it reads the code
+        /// the same way as the two-argument overload, so callers go to 500 + errorcode. Unmatched
+        /// text is consumed and dropped.
         /// </summary>
         private int CheckCommandAnswer(string data1)
         {
