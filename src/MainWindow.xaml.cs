@@ -90,12 +90,14 @@ namespace HPA8000B_Update
             ProgressValue(percent);
 
             // State 26 means the upload waits for the user to allow replacing the installed
-            // version. DialogResult 1 continues and 2 declines; the dialog is modal, so this tick
-            // blocks until it closes.
+            // version. DialogResult 1 continues and 2 declines. The timer keeps ticking inside a
+            // modal dialog, so it is stopped while the dialog is open and started again once the
+            // answer is stored.
             if (softwareupdate.SoftwareUploadStateNumber == 26)
             {
                 //Allow software update
                 VersionDialog dlg = new VersionDialog(softwareupdate.VersionHPA, softwareupdate.VersionHEX);
+                RefreshGUITimer.Stop();
 
                 // Display the dialog box and read the response
                 if (dlg.ShowDialog() == true)
