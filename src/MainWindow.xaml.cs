@@ -88,6 +88,7 @@ namespace HPA8000B_Update
             HPAVersion(softwareupdate.VersionHPA);
             HEXVersion(softwareupdate.VersionHEX);
             ProgressValue(percent);
+            rt_debugtext.AppendText(softwareupdate.SData());
 
             // State 26 means the upload waits for the user to allow replacing the installed
             // version. DialogResult 1 continues and 2 declines. The timer keeps ticking inside a
@@ -108,6 +109,7 @@ namespace HPA8000B_Update
                 { 
                     softwareupdate.DialogResult = 2;
                 }
+                RefreshGUITimer.Start();
             }
 
             // Every state number from 52 up ends the run. 52 is success, 608 means the device is

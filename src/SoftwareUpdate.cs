@@ -274,6 +274,7 @@ namespace HPA8000B_Update
                 tmp = incomingmsg;
                 incomingmsg = string.Empty;
                 serialdatareceive = false;
+                sendmoni(tmp);
             }
 
             return tmp;
@@ -285,6 +286,7 @@ namespace HPA8000B_Update
 
             length = data.Length;
             serialport.Write(data);
+            sendmoni(data);
         }
 
         /// <summary>
@@ -323,6 +325,7 @@ namespace HPA8000B_Update
             }
             else if (CheckText(receiveData, "ERROR"))
             {
+                errorcode = System.Convert.ToInt32(receiveData.Substring(6, 2));
                 return 3;
             }
             else
