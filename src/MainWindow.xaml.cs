@@ -259,11 +259,15 @@ namespace HPA8000B_Update
                     }
                     else
                     {
+                        HEXFileLocation = string.Empty;
+                        lbl_FileName.Content = string.Empty;
                         MessageBox.Show("Update file is not valid.\rPlease choose a valid file.", "Information", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
                 catch
                 {
+                    HEXFileLocation = string.Empty;
+                    lbl_FileName.Content = string.Empty;
                     MessageBox.Show("Update file is not valid.\rPlease choose a valid file.", "Information", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
@@ -277,7 +281,8 @@ namespace HPA8000B_Update
 
         private void startupload()
         {
-            // An empty location means no file was chosen, or the last file dialog was cancelled.
+            // An empty location means no file was chosen, the last file dialog was cancelled, or the
+            // chosen file was not valid.
             if (HEXFileLocation != string.Empty)
             {
                 // The port is opened at 38400 baud, and a negative result means it could not be

@@ -63,6 +63,8 @@ namespace HPA8000B_Update
         private const int CNT_TELE_REPEAT_FD = 10;
 
         private static string incomingmsg;
+        private object receivelock = new object();
+        private object uploadlock = new object();
         private string sdata;
 
         public void SetFileName(string name)
@@ -212,6 +214,7 @@ namespace HPA8000B_Update
                 catch
                 {
                     result = -1;
+                    serialport.DataReceived -= new SerialDataReceivedEventHandler(serialport_DataReceived);
                     TimeoutTimer.Stop();
                     state = 0;
                 }
@@ -230,6 +233,11 @@ namespace HPA8000B_Update
         /// </summary>
         private void closeComPort()
         {
+            if (filereader != null)
+            {
+                filereader.Close();
+            }
+
             if (serialport.IsOpen == true)
             {
                 if (m_oWorker.IsBusy == true)
@@ -254,10 +262,13 @@ namespace HPA8000B_Update
                 return;
             }
 
-            incomingmsg += serialport.ReadExisting();
-            if ((incomingmsg.Contains(";")) || (incomingmsg.Contains("\r")))
+            lock (receivelock)
             {
-                serialdatareceive = true;
+                incomingmsg += serialport.ReadExisting();
+                if ((incomingmsg.Contains(";")) || (incomingmsg.Contains("\r")))
+                {
+                    serialdatareceive = true;
+                }
             }
         }
 
@@ -269,12 +280,15 @@ namespace HPA8000B_Update
         {
             string tmp = "";
 
-            if (serialdatareceive == true)
+            lock (receivelock)
             {
-                tmp = incomingmsg;
-                incomingmsg = string.Empty;
-                serialdatareceive = false;
-                sendmoni(tmp);
+                if (serialdatareceive == true)
+                {
+                    tmp = incomingmsg;
+                    incomingmsg = string.Empty;
+                    serialdatareceive = false;
+                    sendmoni(tmp);
+                }
             }
 
             return tmp;
@@ -433,7 +447,10 @@ namespace HPA8000B_Update
         {
             while (!m_oWorker.CancellationPending)
             {
-                SoftwareUpload();
+                lock (uploadlock)
+                {
+                    SoftwareUpload();
+                }
             }
         }
 
@@ -462,16 +479,24 @@ namespace HPA8000B_Update
         }
 
         /// <summary>
-        /// CAN is sent before closing because Write needs an open port. On a closed port, Write
-        /// throws InvalidOperationException.
+        /// CAN is sent before closing because Write needs an open port. Once a terminal state has
+        /// closed the port, the run has ended and keeps its state. The worker is told to stop first
+        /// and the lock waits for its current pass, so it cannot close the port a second time.
         /// </summary>
         public void CancelSoftwareUpload()
         {
             string sendData;
             sendData = "CAN\r";
-            SendText(sendData);
-            closeComPort();
-            state = 600;
+            m_oWorker.CancelAsync();
+            lock (uploadlock)
+            {
+                if (serialport.IsOpen == true)
+                {
+                    SendText(sendData);
+                    closeComPort();
+                    state = 600;
+                }
+            }
         }
 
         /// <summary>
@@ -485,8 +510,8 @@ namespace HPA8000B_Update
             int answerHost;
 
             // Checked before the switch so that a port closed at any point ends the sequence as
-            // ConnectionLost.
-            if (serialport.IsOpen == false)
+            // ConnectionLost, unless the user cancelled.
+            if ((serialport.IsOpen == false) && (state != 600))
             {
                 state = 607;
             }
@@ -531,6 +556,7 @@ namespace HPA8000B_Update
                     catch
                     {
                         state = 601;
+                        break;
                     }
 
                     //Versionstext muss erste Zeile der Datei sein
@@ -543,7 +569,7 @@ namespace HPA8000B_Update
                         linessendsoftfile++;                   
                     }
 
-                    if ((sendData == null) || ((sendData.Length != 21) && (!sendData.Contains("HPA8000B"))))
+                    if ((sendData == null) || (sendData.Length < 21) || (!sendData.Contains("HPA8000B")))
                     {
                         state = 601;
                         break;
@@ -589,6 +615,7 @@ namespace HPA8000B_Update
                         }
                         else
                         {
+                            timeout = 0;
                             sendData = "HIBOOT;";
                             SendText(sendData);
                         }
@@ -624,6 +651,7 @@ namespace HPA8000B_Update
                         }
                         else
                         {
+                            timeout = 0;
                             sendData = "VHPA\r";
                             SendText(sendData);
                         }
@@ -673,6 +701,7 @@ namespace HPA8000B_Update
                             }
                             else
                             {
+                                timeout = 0;
                                 sendData = string.Empty;
                                 sendData = "VHEX" + versionhex + "\r";
                                 SendText(sendData);
@@ -725,6 +754,7 @@ namespace HPA8000B_Update
                             }
                             else
                             {
+                                timeout = 0;
                                 sendData = "OK\r";
                                 SendText(sendData);
                             }
@@ -763,6 +793,7 @@ namespace HPA8000B_Update
                             }
                             else
                             {
+                                timeout = 0;
                                 sendData = "HL" + LinesInSoftFile + "\r";
                                 SendText(sendData);
                             }
@@ -993,6 +1024,7 @@ namespace HPA8000B_Update
 
                 default:
                     uploadstatus = UploadStatus.ERRORUnknow;
+                    closeComPort();
                     break;
             }
         }
