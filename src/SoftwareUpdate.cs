@@ -135,7 +135,7 @@ namespace HPA8000B_Update
             serialdatareceive = false;
 
             m_oWorker = new BackgroundWorker();
-            m_oWorker.DoWork += new DoWorkEventHandler(SoftwareUpTimer_Tick);
+            m_oWorker.DoWork += new DoWorkEventHandler(m_oWorker_DoWork);
             m_oWorker.WorkerSupportsCancellation = true;
 
             TimeoutTimer.Tick += new EventHandler(TimeoutTimer_Tick);
@@ -156,7 +156,7 @@ namespace HPA8000B_Update
                     m_oWorker.CancelAsync();
                 }
 
-                m_oWorker.DoWork -= new DoWorkEventHandler(SoftwareUpTimer_Tick);
+                m_oWorker.DoWork -= new DoWorkEventHandler(m_oWorker_DoWork);
                 serialport.DataReceived -= new SerialDataReceivedEventHandler(serialport_DataReceived);
                 serialport.Close();
             }
@@ -443,7 +443,7 @@ namespace HPA8000B_Update
         /// <summary>
         /// Passes follow each other without delay until cancellation is requested.
         /// </summary>
-        private void SoftwareUpTimer_Tick(object sender, EventArgs e)
+        private void m_oWorker_DoWork(object sender, EventArgs e)
         {
             while (!m_oWorker.CancellationPending)
             {
