@@ -287,7 +287,7 @@ namespace HPA8000B_Update
             {
                 // The port is opened at 38400 baud, and a negative result means it could not be
                 // opened. The upload is then never started and the setup controls stay enabled.
-                if (softwareupdate.OpenComPort(cb_ComPort.Text.ToString(), "38400") < 0)
+                if (softwareupdate.OpenComPort(cb_ComPort.Text, "38400") < 0)
                 {
                     string message;
                     message = "Can not open " + cb_ComPort.Text + " Port";

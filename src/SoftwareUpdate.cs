@@ -296,9 +296,6 @@ namespace HPA8000B_Update
 
         private void SendText(string data)
         {
-            int length;
-
-            length = data.Length;
             serialport.Write(data);
             sendmoni(data);
         }
@@ -666,7 +663,6 @@ namespace HPA8000B_Update
                     uploadstatus = UploadStatus.CheckVersion;
                     errCnt = 0;
                     timeout = 0;
-                    sendData = string.Empty;
                     // The device answers OK when versions match, VER when they differ (the user
                     // must confirm), or ERROR with a code.
                     sendData = "VHEX" + versionhex + "\r";
@@ -702,7 +698,6 @@ namespace HPA8000B_Update
                             else
                             {
                                 timeout = 0;
-                                sendData = string.Empty;
                                 sendData = "VHEX" + versionhex + "\r";
                                 SendText(sendData);
                             }
